@@ -70,6 +70,12 @@ namespace DtwsNetDiagnotor
             Process p = new Process();
             p.StartInfo.FileName = "cmd.exe";
             p.StartInfo.Arguments = "/C " + cmd;
+            // Mono on Unix splits Arguments by shell rules, so there the line goes as one quoted
+            // argument and reaches cmd.exe as it is.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                p.StartInfo.Arguments = "/C '" + cmd.Replace("'", @"'\''") + "'";
+            }
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardInput = true;
             p.StartInfo.RedirectStandardOutput = true;

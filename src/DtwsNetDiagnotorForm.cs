@@ -148,7 +148,8 @@ namespace DtwsNetDiagnotor
             // Moving the label to the front makes it dock after the existing ones, so results read
             // top to bottom in the order they were added.
             tNewLabel.BringToFront();
-            ResultPanel.VerticalScroll.Value = ResultPanel.VerticalScroll.Maximum;
+            // AutoScrollPosition stops at the last line; Mono's VerticalScroll.Value would scroll past it.
+            ResultPanel.AutoScrollPosition = new Point(0, ResultPanel.VerticalScroll.Maximum);
         }
 
         private void LinkLabel_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)

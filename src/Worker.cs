@@ -1128,7 +1128,8 @@ namespace DtwsNetDiagnotor
 
 			string szErrorCode = m_netHelper.HttpPost(@"http://diag.example/client/upload/", @"application/json", szPostData, 30000);
 
-			ShowErrorCode(szErrorCode);
+			// HttpPost returns "" when no reply came, and then the local result code is shown.
+			ShowErrorCode(szErrorCode == "" ? null : szErrorCode);
 		}
 
 		public void ShowErrorCode(string szServerErrorCode = null)
@@ -1146,8 +1147,8 @@ namespace DtwsNetDiagnotor
 		}
 
 		/// <summary>
-		/// This resets the per-run state so that repeated runs start clean. The server lists are
-		/// not reset here because QueryServerList fills them.
+		/// This resets the per-run state so that repeated runs start clean. The server lists and
+		/// the Url.ini flags are not reset here because QueryServerList fills them.
 		/// </summary>
 		private void Init()
 		{
@@ -1155,9 +1156,6 @@ namespace DtwsNetDiagnotor
 
 			m_szStartupPath = Application.StartupPath;
 			m_szStartupPath = m_szStartupPath.Substring(0, m_szStartupPath.Length - 11);
-
-            m_bMissConfigFile = false;
-            m_ErrorConfigFile = false;
 
 			m_tNetAdapterList = new List<NetAdapterInfo>();
 

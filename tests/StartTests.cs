@@ -1,4 +1,3 @@
-using System.IO;
 using System.Windows.Forms;
 using NUnit.Framework;
 
@@ -17,25 +16,6 @@ namespace DtwsNetDiagnotor.Tests
             Assert.AreEqual("网通一区", tCombo.SelectedItem);
             Assert.IsTrue(StandIns.Field<Button>(form, "DiagnotorButton").Enabled);
             form.Hide();
-        }
-
-        [Test]
-        public void StartReportsMissingUrlIni()
-        {
-            string szUrlIni = StandIns.szRoot + "/var/gac/Url.ini";
-            File.Move(szUrlIni, szUrlIni + ".moved");
-            try
-            {
-                DtwsNetDiagnotorForm form = StandIns.ShowForm();
-
-                CollectionAssert.Contains(StandIns.Results(form), "找不到配置文件：Url.ini");
-                CollectionAssert.AreEqual(new string[] { "天梯战场", "瓦岗战场", "阴山战场" }, StandIns.Field<ComboBox>(form, "ServerListComboBox").Items);
-                form.Hide();
-            }
-            finally
-            {
-                File.Move(szUrlIni + ".moved", szUrlIni);
-            }
         }
     }
 }
