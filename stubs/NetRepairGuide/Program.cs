@@ -1,0 +1,47 @@
+// Stand-in for the self-extractor that the repair guide ships as. It carries the guide pages as
+// embedded resources and, run as NetRepairGuide.exe -y -o"DIR", writes them to
+// DIR/NetRepairGuide/<page>; -y overwrites pages that are already there.
+using System;
+using System.IO;
+using System.Reflection;
+
+namespace NetRepairGuide
+{
+    static class Program
+    {
+        static int Main(string[] args)
+        {
+            string szOutDir = ".";
+            bool bOverwrite = false;
+            foreach (string szArg in args)
+            {
+                if (szArg == "-y")
+                {
+                    bOverwrite = true;
+                }
+                else if (szArg.StartsWith("-o"))
+                {
+                    szOutDir = szArg.Substring(2);
+                }
+            }
+
+            string szGuideDir = Path.Combine(szOutDir, "NetRepairGuide");
+            Directory.CreateDirectory(szGuideDir);
+            Assembly tAssembly = Assembly.GetExecutingAssembly();
+            foreach (string szPage in tAssembly.GetManifestResourceNames())
+            {
+                string szFile = Path.Combine(szGuideDir, szPage);
+                if (File.Exists(szFile) && !bOverwrite)
+                {
+                    continue;
+                }
+                using (Stream tPage = tAssembly.GetManifestResourceStream(szPage))
+                using (FileStream tFile = File.Create(szFile))
+                {
+                    tPage.CopyTo(tFile);
+                }
+            }
+            return 0;
+        }
+    }
+}
