@@ -1,6 +1,6 @@
 // Stand-in for the self-extractor that the repair guide ships as. It carries the guide pages as
 // embedded resources and, run as NetRepairGuide.exe -y -o"DIR", writes them to
-// DIR/NetRepairGuide/<page>; -y overwrites pages that are already there.
+// DIR/NetRepairGuide/<page>, overwriting pages that are already there as -y asks.
 using System;
 using System.IO;
 using System.Reflection;
@@ -12,14 +12,9 @@ namespace NetRepairGuide
         static int Main(string[] args)
         {
             string szOutDir = ".";
-            bool bOverwrite = false;
             foreach (string szArg in args)
             {
-                if (szArg == "-y")
-                {
-                    bOverwrite = true;
-                }
-                else if (szArg.StartsWith("-o"))
+                if (szArg.StartsWith("-o"))
                 {
                     szOutDir = szArg.Substring(2);
                 }
@@ -30,13 +25,8 @@ namespace NetRepairGuide
             Assembly tAssembly = Assembly.GetExecutingAssembly();
             foreach (string szPage in tAssembly.GetManifestResourceNames())
             {
-                string szFile = Path.Combine(szGuideDir, szPage);
-                if (File.Exists(szFile) && !bOverwrite)
-                {
-                    continue;
-                }
                 using (Stream tPage = tAssembly.GetManifestResourceStream(szPage))
-                using (FileStream tFile = File.Create(szFile))
+                using (FileStream tFile = File.Create(Path.Combine(szGuideDir, szPage)))
                 {
                     tPage.CopyTo(tFile);
                 }
