@@ -16,13 +16,17 @@ namespace DtwsNetDiagnotor
         private void cmdProcess_OutputDataReceived(object sender, DataReceivedEventArgs e)
         {
             // Output lines are collected as they arrive; the whole text goes to the handler only
-            // once the process exits.
+            // once the process exits and its output has all been read.
             szCMDResult += e.Data + "\n";
             System.Console.WriteLine(e.Data);
         }
         private void cmdProcess_Exit(object sender, EventArgs e)
         {
+            // Exited can come before the last output lines; WaitForExit() returns once they are in.
+            Process p = sender as Process;
+            p.WaitForExit();
             hCMDExitHandler(szCMDResult);
+            p.Close();
         }
 
         public void CmeExcute(string command, Worker.ExcuteCMDEndEventHandler hHandler)
@@ -83,6 +87,8 @@ namespace DtwsNetDiagnotor
             p.StartInfo.CreateNoWindow = true;
             p.Start();
             p.StandardInput.AutoFlush = true;
+            // Error output is read and dropped, so a full error pipe cannot block the child.
+            p.BeginErrorReadLine();
             // Output is read to the end before waiting for exit, so a full pipe cannot block the
             // child.
             string result = p.StandardOutput.ReadToEnd();

@@ -89,8 +89,8 @@ namespace DtwsNetDiagnotor
             // Make sure the mouse is within the control we are scrolling.
             Point cursor_local_position = new Point(e.X, e.Y);
 
-            Point pt = this.Location;          
-            cursor_local_position.Offset(pt.X, Location.Y);
+            Point pt = this.PointToScreen(Point.Empty);
+            cursor_local_position.Offset(pt.X, pt.Y);
 
             if (this.ResultPanel.RectangleToScreen(this.ResultPanel.DisplayRectangle).Contains(cursor_local_position))
             {
@@ -120,8 +120,16 @@ namespace DtwsNetDiagnotor
         //设置测试结果
         public void SetResult(string szResult, int nLinkBegin = 0, int nLinkLength = 0, string szLink = "")
         {
-            // Old labels are removed; an empty text still adds one empty label.
+            // Old labels are removed and disposed with their fonts; an empty text still adds one
+            // empty label.
+            Control[] tOldLabels = new Control[ResultPanel.Controls.Count];
+            ResultPanel.Controls.CopyTo(tOldLabels, 0);
             ResultPanel.Controls.Clear();
+            foreach (Control tLabel in tOldLabels)
+            {
+                tLabel.Dispose();
+                tLabel.Font.Dispose();
+            }
             AddResult(szResult, nLinkBegin, nLinkLength, szLink);
         }
         public void AddResult(string szResult, int nLinkBegin = 0, int nLinkLength = 0, string szLink = "")

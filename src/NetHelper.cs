@@ -94,14 +94,16 @@ namespace DtwsNetDiagnotor
 
             HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
             request.Method = "POST";
+            request.Timeout = timeout;
             request.ContentType = szContentType;
             byte[] postBytes = Encoding.UTF8.GetBytes(szData);
           
             // Length is the UTF-8 byte count, not the character count; "中" counts as 3.
             request.ContentLength = postBytes.Length;
-            Stream requestStream = request.GetRequestStream();
-            requestStream.Write(postBytes, 0, postBytes.Length);
-            requestStream.Close();
+            using (Stream requestStream = request.GetRequestStream())
+            {
+                requestStream.Write(postBytes, 0, postBytes.Length);
+            }
 
             return request.GetResponse() as HttpWebResponse;
 

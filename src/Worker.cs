@@ -446,12 +446,13 @@ namespace DtwsNetDiagnotor
 			String strFilePath = m_szStartupPath + szDefaultSelectServer;
 
 			int nServerID = -1;
+            System.IO.StreamReader objReader = null;
 
             try
             {
                 // Only the first token of the first line is read as the server ID. A missing file,
                 // an empty file or a non-numeric token leaves -1.
-                System.IO.StreamReader objReader = new System.IO.StreamReader(strFilePath, Encoding.Default);
+                objReader = new System.IO.StreamReader(strFilePath, Encoding.Default);
 
                 string sLine;
                 while ((sLine = objReader.ReadLine()) != null)
@@ -464,6 +465,10 @@ namespace DtwsNetDiagnotor
 			catch(Exception)
 			{
 			}
+            finally
+            {
+                if (objReader != null) objReader.Close();
+            }
 
             return nServerID;
         }
@@ -1339,14 +1344,16 @@ namespace DtwsNetDiagnotor
 			szGuideFileDir = System.Environment.GetEnvironmentVariable("TEMP") + @"\NetRepairGuide\";
 
 			System.IO.File.WriteAllBytes(szGuideExe, b);
-			m_CmdHelper.SyncExcuteCmd(szGuideExe + " -y -o\"" + szGuideFileDir +"\" && del " + szGuideExe);
+			// cmd /C drops a line's first and last quotes, so a line that starts with a quoted path
+			// is quoted once more.
+			m_CmdHelper.SyncExcuteCmd("\"\"" + szGuideExe + "\" -y -o\"" + szGuideFileDir +"\" && del \"" + szGuideExe + "\"\"");
 		}
 
 		public void deleteTempFile()
 		{
 			if (szGuideFileDir != null && szGuideFileDir != "")
 			{
-				m_CmdHelper.SyncExcuteCmd(@"rmdir /S/q " + szGuideFileDir);
+				m_CmdHelper.SyncExcuteCmd(@"rmdir /S/q """ + szGuideFileDir + @"""");
 			}
 		}
 
@@ -1365,7 +1372,8 @@ namespace DtwsNetDiagnotor
 			{
 				ExtraRes();
 			}
-			m_CmdHelper.SyncExcuteCmd(@"start " + szSolution);
+			// The first quoted word is start's window title, so the quoted page follows an empty one.
+			m_CmdHelper.SyncExcuteCmd(@"start """" """ + szSolution + @"""");
 		}
 	}
 

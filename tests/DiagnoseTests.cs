@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization.Json;
 using System.Windows.Forms;
@@ -121,6 +123,28 @@ namespace DtwsNetDiagnotor.Tests
             {
                 File.Move(szUrlIni + ".moved", szUrlIni);
                 Directory.Move(StandIns.szUploadDir + ".moved", StandIns.szUploadDir);
+            }
+        }
+
+        [Test]
+        public void PostToSilentServerGivesUpAtItsTimeout()
+        {
+            // The server takes the connection and never answers.
+            TcpListener tSilent = new TcpListener(IPAddress.Loopback, 0);
+            tSilent.Start();
+            IWebProxy tProxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", ((IPEndPoint)tSilent.LocalEndpoint).Port);
+            try
+            {
+                DateTime tStart = DateTime.Now;
+                Assert.AreEqual("", new NetHelper().HttpPost(@"http://diag.example/client/crossnetwork",
+                    @"application/x-www-form-urlencoded", "server_ip=127.0.0.1", 2000));
+                Assert.Less((DateTime.Now - tStart).TotalSeconds, 30);
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = tProxy;
+                tSilent.Stop();
             }
         }
 

@@ -8,10 +8,22 @@ namespace DtwsNetDiagnotor.Tests
     [TestFixture]
     public class RepairGuideTests
     {
-        [Test]
-        public void SolutionLinkUnpacksAndOpensPageThenCloseRemovesGuide()
+        private string m_szTemp = Environment.GetEnvironmentVariable("TEMP");
+
+        [TearDown]
+        public void RestoreTemp()
         {
-            string szTemp = Environment.GetEnvironmentVariable("TEMP");
+            Environment.SetEnvironmentVariable("TEMP", m_szTemp);
+        }
+
+        // TEMP as it is, and below a folder whose name has a space, as a user name may.
+        [TestCase("")]
+        [TestCase("/guide temp")]
+        public void SolutionLinkUnpacksAndOpensPageThenCloseRemovesGuide(string szSubDir)
+        {
+            string szTemp = m_szTemp + szSubDir;
+            Directory.CreateDirectory(szTemp);
+            Environment.SetEnvironmentVariable("TEMP", szTemp);
             string szOpened = szTemp + "/xdg-open.log";
             File.Delete(szOpened);
             Worker worker = new Worker(new DtwsNetDiagnotorForm());
