@@ -120,29 +120,29 @@ namespace DtwsNetDiagnotor
 			public ResultCode()
 			{
 				m_ErrorValueDef = new Dictionary<string, int>();
-				m_ErrorValueDef["#ErrorCannotReachGateway"] = 0x65;
-				m_ErrorValueDef["#ErrorGatewayPingLost"] = 0x66;
-				m_ErrorValueDef["#ErrorDns"] = 0x67;
+				m_ErrorValueDef["#ErrorCannotReachGateway"] = 101;
+				m_ErrorValueDef["#ErrorGatewayPingLost"] = 102;
+				m_ErrorValueDef["#ErrorDns"] = 103;
 
-				m_ErrorValueDef["#ErrorNetConfig"] = 0xC9;
+				m_ErrorValueDef["#ErrorNetConfig"] = 201;
 
-				m_ErrorValueDef["#ErrorHttp"] = 0x12D;
-				m_ErrorValueDef["#WarningHttp"] = 0x12E;
+				m_ErrorValueDef["#ErrorHttp"] = 301;
+				m_ErrorValueDef["#WarningHttp"] = 302;
 
-				m_ErrorValueDef["#ErrorMissConfig"] = 0x191;
-				m_ErrorValueDef["#ErrorConfig"] = 0x192;
+				m_ErrorValueDef["#ErrorMissConfig"] = 401;
+				m_ErrorValueDef["#ErrorConfig"] = 402;
 
-				m_ErrorValueDef["#ErrorDownloadServerIni"] = 0x1F5;
+				m_ErrorValueDef["#ErrorDownloadServerIni"] = 501;
 
-				m_ErrorValueDef["#WarningServerPingLost"] = 0x259;
-				m_ErrorValueDef["#WarningServerPingLag"] = 0x25A;
-				m_ErrorValueDef["#ErrorCannotReachServer"] = 0x25B;
-				m_ErrorValueDef["#ErrorServerPort"] = 0x25C;
+				m_ErrorValueDef["#WarningServerPingLost"] = 601;
+				m_ErrorValueDef["#WarningServerPingLag"] = 602;
+				m_ErrorValueDef["#ErrorCannotReachServer"] = 603;
+				m_ErrorValueDef["#ErrorServerPort"] = 604;
 
-				m_ErrorValueDef["#ErrorCrossNet"] = 0x2BD;
+				m_ErrorValueDef["#ErrorCrossNet"] = 701;
 
-				m_ErrorValueDef["#ErrorPatchListDownload"] = 0x321;
-				m_ErrorValueDef["#ErrorPatchDownload"] = 0x322;
+				m_ErrorValueDef["#ErrorPatchListDownload"] = 801;
+				m_ErrorValueDef["#ErrorPatchDownload"] = 802;
 
 				m_ErrorValueStr = new Dictionary<string, string>();
 				m_ErrorValueStr["#ErrorCannotReachGateway"] = "无法连接到网关（路由器）。";
@@ -181,15 +181,15 @@ namespace DtwsNetDiagnotor
 				if (m_ErrorValueDef.ContainsKey(szError))
 				{
 					int n = m_ErrorValueDef[szError];
-					int _index = n / 100;
+					int nGroup = n / 100;
 					int value = n % 100;
 
 					// Each definition is read as a decimal group (hundreds) and a value
-					// (remainder), and the value is shifted by group-1. For example, 0x65=101
-					// gives 1<<0=1, 0xC9=201 gives 1<<1=2, 0x12D=301 gives 1<<2=4, and 0x25C=604
+					// (remainder), and the value is shifted by group-1. For example, 101
+					// gives 1<<0=1, 201 gives 1<<1=2, 301 gives 1<<2=4, and 604
 					// gives 4<<5=128. Codes are added, so reporting the same key twice adds it
 					// twice.
-					nCode = nCode + (value << (_index - 1));
+					nCode = nCode + (value << (nGroup - 1));
 				}
 			}
 
