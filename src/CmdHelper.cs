@@ -29,7 +29,7 @@ namespace DtwsNetDiagnotor
             p.Close();
         }
 
-        public void CmeExcute(string command, Worker.ExcuteCMDEndEventHandler hHandler)
+        public void CmdExcute(string command, Worker.ExcuteCMDEndEventHandler hHandler)
         {
             szCMDResult = "";
             hCMDExitHandler = hHandler;

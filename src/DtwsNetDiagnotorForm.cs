@@ -15,7 +15,7 @@ namespace DtwsNetDiagnotor
         List<int> m_tServerIDList;
 
         //初始化信息
-        public void InitDateOnStart()
+        public void InitDataOnStart()
         {
             //button无效化
             DiagnotorButton.Enabled = false;
@@ -213,7 +213,7 @@ namespace DtwsNetDiagnotor
         private void DtwsNetDiagnotorForm_OnShown(object sender, EventArgs e)
         {
             // Runs on Shown, so the window is already visible while the server list is queried.
-            InitDateOnStart();
+            InitDataOnStart();
         }
 
         private void DtwsNetDiagnotorForm_FormClosed(object sender, FormClosedEventArgs e)

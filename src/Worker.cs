@@ -27,7 +27,7 @@ namespace DtwsNetDiagnotor
         private List<NetAdapterInfo> m_tNetAdapterList;
         private string m_szUpdateUrl;
         private string m_szServerListUrl;
-        private string m_szGksServerList;
+        private string m_szGksServerListUrl;
         private string m_szCurVersion;
 
         private DtwsNetDiagnotorForm m_Form;
@@ -257,10 +257,10 @@ namespace DtwsNetDiagnotor
 
 			m_tGksServerList = new List<ServerInfo>();
 
-            m_szUpdateUrl = GetGetIniFileValue(m_szStartupPath + szUpdateURLIniFile, "Setting", "UpdateURL", "");
-            m_szServerListUrl = GetGetIniFileValue(m_szStartupPath + szUpdateURLIniFile, "Setting", "ServerListURL", "");
-			m_szGksServerList = "http://update.example/gkslist.txt";
-            m_szCurVersion = GetGetIniFileValue(m_szStartupPath + szVersionIniFile, "Setting", "Version", "");
+            m_szUpdateUrl = GetIniFileValue(m_szStartupPath + szUpdateURLIniFile, "Setting", "UpdateURL", "");
+            m_szServerListUrl = GetIniFileValue(m_szStartupPath + szUpdateURLIniFile, "Setting", "ServerListURL", "");
+			m_szGksServerListUrl = "http://update.example/gkslist.txt";
+            m_szCurVersion = GetIniFileValue(m_szStartupPath + szVersionIniFile, "Setting", "Version", "");
 
 			m_bIsDiagnotorGks = false;
 
@@ -314,7 +314,7 @@ namespace DtwsNetDiagnotor
 
         [DllImport("kernel32")]
         private static extern int GetPrivateProfileString(string section, string key, string def, Byte[] retVal, int size, string filePath);
-        private string GetGetIniFileValue(string file, string section, string key, string szDefault)
+        private string GetIniFileValue(string file, string section, string key, string szDefault)
         {
             Byte[] Buffer = new Byte[255];
             int bufLen = 0;
@@ -381,7 +381,7 @@ namespace DtwsNetDiagnotor
             }
         }
 
-        private void ReadXMl(string szSourceXmlStr, string szXPath, HandleXMLNodeHandler handler, int nType)
+        private void ReadXml(string szSourceXmlStr, string szXPath, HandleXMLNodeHandler handler, int nType)
         {
             XmlDocument doc = new XmlDocument();
             // A null resolver stops the document from fetching external DTDs or entities while it
@@ -406,10 +406,10 @@ namespace DtwsNetDiagnotor
 
 			// The GKS list is fetched first and does not depend on Url.ini, so it is filled even
 			// when the main configuration is missing.
-			String szGksResult = m_netHelper.HttpGet(m_szGksServerList, 20000, "", "");
+			String szGksResult = m_netHelper.HttpGet(m_szGksServerListUrl, 20000, "", "");
 			if (szGksResult != "")
 			{
-				ReadXMl(szGksResult, "//Area[@Name=\"公共\"]/Server", handler, 2);
+				ReadXml(szGksResult, "//Area[@Name=\"公共\"]/Server", handler, 2);
 			}
 
 			// Missing or empty Url.ini settings are stored in flags so that DiagnotorServer can
@@ -438,7 +438,7 @@ namespace DtwsNetDiagnotor
                 return;
             }
 
-            ReadXMl(szResult, "//Area/Server", handler, 1);
+            ReadXml(szResult, "//Area/Server", handler, 1);
         }
 
         public int GetDefaultServerID()
@@ -726,8 +726,8 @@ namespace DtwsNetDiagnotor
 			Parallel.ForEach(server_list, szUrl =>
 			{
 				System.Net.HttpStatusCode code = m_netHelper.HttpHead("http://" + szUrl, 60000);
-				string hr = m_CmdHelper.SyncExcuteCmd(@"chcp 437 && ping " + szUrl);
-				int nTime = GetIntValueByKey(hr, "Average = ([0-9]+)", -1);
+				string szPingResult = m_CmdHelper.SyncExcuteCmd(@"chcp 437 && ping " + szUrl);
+				int nTime = GetIntValueByKey(szPingResult, "Average = ([0-9]+)", -1);
 				// Reachability is judged by the ping average, not by the HTTP status. An average
 				// of 0 ms or a missing average counts as unreachable.
 				if (nTime > 0)
@@ -1164,10 +1164,10 @@ namespace DtwsNetDiagnotor
 
 			m_tNetAdapterList = new List<NetAdapterInfo>();
 
-            m_szUpdateUrl = GetGetIniFileValue(m_szStartupPath + szUpdateURLIniFile, "Setting", "UpdateURL", "");
-            m_szServerListUrl = GetGetIniFileValue(m_szStartupPath + szUpdateURLIniFile, "Setting", "ServerListURL", "");
-            m_szGksServerList = "http://update.example/gkslist.txt";
-            m_szCurVersion = GetGetIniFileValue(m_szStartupPath + szVersionIniFile, "Setting", "Version", "");
+            m_szUpdateUrl = GetIniFileValue(m_szStartupPath + szUpdateURLIniFile, "Setting", "UpdateURL", "");
+            m_szServerListUrl = GetIniFileValue(m_szStartupPath + szUpdateURLIniFile, "Setting", "ServerListURL", "");
+            m_szGksServerListUrl = "http://update.example/gkslist.txt";
+            m_szCurVersion = GetIniFileValue(m_szStartupPath + szVersionIniFile, "Setting", "Version", "");
 
 			m_bIsDiagnotorGks = false;
 
@@ -1331,7 +1331,7 @@ namespace DtwsNetDiagnotor
         }
 
 
-		public void ExtraRes()
+		public void ExtractRes()
 		{
 			System.Reflection.Assembly a = System.Reflection.Assembly.GetExecutingAssembly(); 
 			// The repair guide is an embedded resource named after the assembly. It is written to
@@ -1361,7 +1361,7 @@ namespace DtwsNetDiagnotor
 		{
 			if (szGuideFileDir == null || szGuideFileDir == "")
 			{
-				ExtraRes();
+				ExtractRes();
 			}
 
 			// Links such as "NetRepairGuide\ErrorDns.htm" resolve under the extract folder, giving
@@ -1370,7 +1370,7 @@ namespace DtwsNetDiagnotor
 			string szSolution = szGuideFileDir + szLink;
 			if(!System.IO.File.Exists(szSolution))
 			{
-				ExtraRes();
+				ExtractRes();
 			}
 			// The first quoted word is start's window title, so the quoted page follows an empty one.
 			m_CmdHelper.SyncExcuteCmd(@"start """" """ + szSolution + @"""");
