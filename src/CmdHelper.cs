@@ -110,8 +110,7 @@ namespace DtwsNetDiagnotor
                 {
                     Application.DoEvents();
                 }
-                string result = tRun.EndInvoke(tResult);
-                return result;
+                return tRun.EndInvoke(tResult);
             }
             catch (Exception e)
             {

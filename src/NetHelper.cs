@@ -168,8 +168,7 @@ namespace DtwsNetDiagnotor
             {
                 Application.DoEvents();
             }
-            bool bConnect = tTask.EndInvoke(tResult);
-            return bConnect;
+            return tTask.EndInvoke(tResult);
         }
     }
 }

@@ -197,8 +197,7 @@ namespace DtwsNetDiagnotor
 			{
 				// The code is formatted as eight upper-case hex digits, so a total of 2 is shown
 				// as "c00000002".
-				string code = nCode.ToString("X8");
-				return "c" + code;
+				return "c" + nCode.ToString("X8");
 			}
 		}
 		public delegate void ExcuteCMDEndEventHandler(string szResult);
@@ -866,7 +865,7 @@ namespace DtwsNetDiagnotor
 			return true;
 		}
 
-		private bool DiagnotorServer(ServerInfo sif)
+		private bool DiagnotorServer(ServerInfo si)
         {
 			if (m_bIsDiagnotorGks)
 			{
@@ -896,7 +895,6 @@ namespace DtwsNetDiagnotor
 				m_PostData.download_server_list = true;
 
 			}
-			ServerInfo si = sif;
 
 			if (si == null)
 			{
