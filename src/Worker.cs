@@ -37,7 +37,7 @@ namespace DtwsNetDiagnotor
 		private ResultCode m_ResultCode;
 
         private bool m_bMissConfigFile ;
-        private bool m_ErrorConfigFile ;
+        private bool m_bErrorConfigFile ;
 
 		private bool m_bIsDiagnotorGks;
 
@@ -249,7 +249,7 @@ namespace DtwsNetDiagnotor
 			m_szStartupPath = m_szStartupPath.Substring(0, m_szStartupPath.Length - 11);
 
             m_bMissConfigFile = false;
-            m_ErrorConfigFile = false;
+            m_bErrorConfigFile = false;
 
             m_tServerList = new Dictionary<int, ServerInfo>();
 			m_tNetAdapterList = new List<NetAdapterInfo>();
@@ -422,7 +422,7 @@ namespace DtwsNetDiagnotor
 				}
 				if (m_szServerListUrl == "")
 				{
-					m_ErrorConfigFile = true;
+					m_bErrorConfigFile = true;
 					AddResult("#ErrorConfig", "Url.ini");
 				}
 
@@ -880,7 +880,7 @@ namespace DtwsNetDiagnotor
 					AddResult("#ErrorMissConfig", "Url.ini");
 					return false;
 				}
-				if (m_ErrorConfigFile)
+				if (m_bErrorConfigFile)
 				{
 					AddResult("#ErrorConfig", "Url.ini");
 					return false;
